@@ -87,7 +87,7 @@ namespace YourWorldServer
             RegionObject r = GetRegionObject(id);
             if (r == null || r.MaterialTypeId == Consts.UnSpecifiedBinId)
                 return null;
-            GameObject gm = new GameObject() { Id = r.Id, Type = ObjectsType.Rubbish};
+            GameObject gm = new Rubbish() { Id = r.Id, Type = ObjectsType.Rubbish};
             return gm;
         }
 

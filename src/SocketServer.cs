@@ -231,6 +231,8 @@ namespace YourWorldServer
 
         private void PlayerSubscribed(Payload payload, int bytesRead)
         {
+            //the map may finish loading on another thread, its game is sent once the player is in mapPlayers
+            lock (mapPlayers)
             try
             {
                 Console.WriteLine("Subscribing Player...");
@@ -290,6 +292,7 @@ namespace YourWorldServer
 
         private void GameInicializationCompleted(Game game)
         {
+            lock (mapPlayers)
             try
             {
                 Console.WriteLine("Initializing Game...");

@@ -1,0 +1,9 @@
+namespace BusinessObjects
+{
+    public class BuildQuestUpdateHolder
+    {
+        public int MapId { get; set; }
+
+        public int PlayerId { get; set; }
+    }
+}

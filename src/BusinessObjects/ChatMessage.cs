@@ -1,0 +1,7 @@
+namespace BusinessObjects
+{
+    public class ChatMessage
+    {
+        public int SenderMapId { get; set; }
+    }
+}

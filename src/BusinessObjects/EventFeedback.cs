@@ -1,0 +1,7 @@
+namespace BusinessObjects
+{
+    public class EventFeedback
+    {
+        public Event GameEvent { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace BusinessObjects
+{
+    public class Rubbish : GameObject
+    {
+    }
+}
