@@ -43,6 +43,8 @@ namespace YourWorldServer
 
             Player initiator = map.Players.Where(x => x.Id == gameEvent.PlayerId).FirstOrDefault();
             Debug.Assert(initiator != null, ("There is no player with Id - " + gameEvent.PlayerId));
+            if (initiator == null)
+                return;
 
             foreach (Player player in map.Players)
             {
@@ -80,7 +82,8 @@ namespace YourWorldServer
             int playerId = feedback.GameEvent.PlayerId;
 
             Stream playerChannel = GameManager.Instance.GetPlayerCommunicationChannel(playerId);
-            playerChannel.Write(payload.Buffer, 0, bytesRead);
+            if (playerChannel != null)
+                playerChannel.Write(payload.Buffer, 0, bytesRead);
         }
 
         /// <summary>

@@ -83,12 +83,15 @@ namespace YourWorldServer
             Player sender = GameManager.Instance.GetPlayer(response.SenderId);
             Player target = GameManager.Instance.GetPlayer(response.TargetId);
 
-            sender.Connections.Add(response.TargetId);
-            target.Connections.Add(response.SenderId);
+            if (sender != null && target != null)
+            {
+                sender.Connections.Add(response.TargetId);
+                target.Connections.Add(response.SenderId);
+            }
             
             Stream senderChannel = GameManager.Instance.GetPlayerCommunicationChannel(response.SenderId);
-            Debug.Assert(sender != null);
-            if (sender != null)
+            Debug.Assert(senderChannel != null);
+            if (senderChannel != null)
                 senderChannel.Write(payload.Buffer, 0, bytesRead);
         }    
     }

@@ -79,7 +79,11 @@ namespace YourWorldServer
                 if (policyRequest.Equals(policyRequestString))
                 {
                     tcpClient.Client.BeginSend(clientaccesspolicy, 0, clientaccesspolicy.Length,
-                                     SocketFlags.None, OnSend, null);
+                                     SocketFlags.None, OnSend, tcpClient);
+                }
+                else
+                {
+                    tcpClient.Close();
                 }
 
                 tcpListener.BeginAcceptTcpClient(OnBeginAcceptTcpClient, null);
@@ -95,7 +99,7 @@ namespace YourWorldServer
         {
             try
             {
-                tcpClient.Client.Close();
+                (ar.AsyncState as TcpClient).Client.Close();
             }
             catch (Exception ex)
             {

@@ -104,14 +104,21 @@ namespace YourWorldServer
 
         private void LoadRegionObjectsCompleted(IAsyncResult state)
         {
-            DataServiceQuery<RegionObject> riquery = state.AsyncState as DataServiceQuery<RegionObject>;
-            List<RegionObject> objects = riquery.EndExecute(state).ToList();
-
-            foreach (RegionObject r in objects)
+            try
             {
-                RegionObjects.Add(r.Id, r);
-                if (r.Template == (RegionObjectTypes.Rubbish.ToString()))
-                    RubbishIds.Add(r.Id);
+                DataServiceQuery<RegionObject> riquery = state.AsyncState as DataServiceQuery<RegionObject>;
+                List<RegionObject> objects = riquery.EndExecute(state).ToList();
+
+                foreach (RegionObject r in objects)
+                {
+                    RegionObjects.Add(r.Id, r);
+                    if (r.Template == (RegionObjectTypes.Rubbish.ToString()))
+                        RubbishIds.Add(r.Id);
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Loading Region Objects Error: " + ex.Message);
             }
         }
         #endregion

@@ -110,19 +110,26 @@ namespace YourWorldServer
 
         private void LoadMaterialTypesCompleted(IAsyncResult state)
         {
-            DataServiceQuery<Material> riquery = state.AsyncState as DataServiceQuery<Material>;
-            List<Material> materials = riquery.EndExecute(state).ToList();
+            try
+            {
+                DataServiceQuery<Material> riquery = state.AsyncState as DataServiceQuery<Material>;
+                List<Material> materials = riquery.EndExecute(state).ToList();
 
-            Bin bin;
-            foreach (Material material in materials)
-            {                
-                //exclude unspecified bins types
-                if (material.Type == Consts.UnSpecifiedBinType)
-                    continue;
+                Bin bin;
+                foreach (Material material in materials)
+                {                
+                    //exclude unspecified bins types
+                    if (material.Type == Consts.UnSpecifiedBinType)
+                        continue;
 
-                // add the bin
-                bin = new Bin() { Name = material.Type, MaterialId = material.Id };
-                MapBinsCollection.Add(bin);
+                    // add the bin
+                    bin = new Bin() { Name = material.Type, MaterialId = material.Id };
+                    MapBinsCollection.Add(bin);
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Loading Bins Error: " + ex.Message);
             }
         }
 

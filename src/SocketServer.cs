@@ -70,6 +70,7 @@ namespace YourWorldServer
         {
             Console.WriteLine(" --- Stopping the server...");
 
+            lock (mapPlayers)
             try
             {
                 if (clientConnections != null)
@@ -132,7 +133,8 @@ namespace YourWorldServer
                 };
 
                 streamClient.BaseStream.BeginRead(buffer, 0, bufferSize, callback, payload);
-                clientConnections.Add(streamClient);
+                lock (mapPlayers)
+                    clientConnections.Add(streamClient);
 
                 // turn on auto-flush.
                 streamClient.AutoFlush = true;
@@ -160,12 +162,20 @@ namespace YourWorldServer
                     throw new ArgumentException("The message payload should not be null!");
                 }
 
-                //no bytes were read from the client, nothing to do.
+                //no bytes were read: the client closed the connection, close it and drop its player
                 if (bytesRead < 1)
                 {
+                    lock (mapPlayers)
+                    {
+                        payload.Stream.Close();
+                        clientConnections.RemoveAll(c => c.BaseStream == payload.Stream);
+                        PingAllPlayers();
+                    }
                     return;
                 }
 
+                //one message at a time: the handlers share the players, maps and games
+                lock (mapPlayers)
                 switch ((MessageFlag)payload.Buffer[0])
                 {
                     case MessageFlag.Subscribe:
@@ -204,7 +214,7 @@ namespace YourWorldServer
                 }
 
                 AsyncCallback callback = new AsyncCallback(MessageReceived);
-                payload.Stream.BeginRead(payload.Buffer, 0, 10240, callback, payload);
+                payload.Stream.BeginRead(payload.Buffer, 0, bufferSize, callback, payload);
             }
             catch (Exception ex)
             {
@@ -214,7 +224,8 @@ namespace YourWorldServer
 
                     if (sockex.SocketErrorCode == SocketError.ConnectionReset)
                     {
-                        PingAllPlayers();
+                        lock (mapPlayers)
+                            PingAllPlayers();
                     }
                     else
                     {
@@ -231,8 +242,6 @@ namespace YourWorldServer
 
         private void PlayerSubscribed(Payload payload, int bytesRead)
         {
-            //the map may finish loading on another thread, its game is sent once the player is in mapPlayers
-            lock (mapPlayers)
             try
             {
                 Console.WriteLine("Subscribing Player...");
@@ -286,7 +295,6 @@ namespace YourWorldServer
             catch (Exception ex)
             {
                 Console.WriteLine("Subscribing Player Error: " + ex.Message);
-                StopSocketServer();
             }
         }
 
@@ -439,7 +447,6 @@ namespace YourWorldServer
             catch (Exception ex)
             {
                 Console.WriteLine("Player Unsubscribe Error: " + ex.Message);
-                StopSocketServer();
             }
         }
 
@@ -535,7 +542,6 @@ namespace YourWorldServer
             catch (Exception ex)
             {
                 Console.WriteLine("Recycling Bins Status Update Error: " + ex.Message);
-                StopSocketServer();
             }
         }
 
@@ -582,11 +588,15 @@ namespace YourWorldServer
 
                     if (socketExption != null)
                     {
-                        if (socketExption.SocketErrorCode == SocketError.ConnectionReset)
+                        if (socketExption.SocketErrorCode == SocketError.ConnectionReset || socketExption.SocketErrorCode == SocketError.Shutdown)
                         {
                             playerForRemove.Add(ps);
                         }
                     }
+                }
+                catch (ObjectDisposedException)
+                {
+                    playerForRemove.Add(ps);
                 }
             }
 
@@ -596,7 +606,8 @@ namespace YourWorldServer
                 GameManager.Instance.Players.Remove(p.Id);
 
                 Game g = GameManager.Instance.GetGame(p.MapId);
-                g.Players.Remove(p);
+                if (g != null)
+                    g.Players.Remove(p);
 
                 if (mapPlayers.ContainsKey(p.MapId))
                 {
@@ -608,9 +619,16 @@ namespace YourWorldServer
                 byte[] sendMsg = new byte[sendMsgId.Length + 1];
                 sendMsg[0] = (byte)MessageFlag.Unsubscribe;
                 sendMsgId.CopyTo(sendMsg, 1);
-                foreach (PlayerStream pp in mapPlayers[p.MapId])
+                foreach (PlayerStream pp in mapPlayers[p.MapId].Except(playerForRemove))
                 {
-                    pp.Stream.Write(sendMsg, 0, sendMsg.Length);
+                    try
+                    {
+                        pp.Stream.Write(sendMsg, 0, sendMsg.Length);
+                    }
+                    catch (IOException)
+                    {
+                        //this player has gone too: the end of its own connection drops it
+                    }
                 }
             }
         }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using BusinessObjects;
 using Xunit;
 
@@ -23,15 +24,20 @@ namespace YourWorldServer.Tests
         }
 
         [Fact]
-        public void Policy_request_gets_the_access_policy_for_the_socket_port()
+        public void Policy_request_gets_the_access_policy_for_the_socket_port_and_the_connection_closed()
         {
             using (TcpClient client = new TcpClient("localhost", 943))
+            using (TcpClient waiting = new TcpClient("localhost", 943))
             {
-                byte[] request = Encoding.UTF8.GetBytes("<policy-file-request/>");
-                client.GetStream().Write(request, 0, request.Length);
-                string policy = new StreamReader(client.GetStream()).ReadToEnd();
+                foreach (TcpClient each in new[] { client, waiting })
+                {
+                    byte[] request = Encoding.UTF8.GetBytes("<policy-file-request/>");
+                    each.GetStream().Write(request, 0, request.Length);
+                    each.GetStream().ReadTimeout = 5000;
+                    string policy = new StreamReader(each.GetStream()).ReadToEnd();
 
-                Assert.Contains("<socket-resource port=\"4531\" protocol=\"tcp\" />", policy);
+                    Assert.Contains("<socket-resource port=\"4531\" protocol=\"tcp\" />", policy);
+                }
             }
         }
 
@@ -41,6 +47,14 @@ namespace YourWorldServer.Tests
             Assert.Equal(new[] { 11, 12, 13 }, RegionObjectsRepository.Instance.RegionObjects.Keys.OrderBy(id => id));
             Assert.Equal(new[] { 11, 12 }, RegionObjectsRepository.Instance.RubbishIds.OrderBy(id => id));
             Assert.Equal(new[] { 2, 3 }, RubbishBinsRepository.Instance.MapBinsCollection.Select(bin => bin.MaterialId).OrderBy(id => id));
+
+            // a service that can't be reached leaves the bins empty, and the program goes on
+            RubbishBinsRepository.ServiceUrl = "http://localhost:4534/GreenWorldEntities.svc/";
+            RubbishBinsRepository unreachable = new RubbishBinsRepository();
+            RubbishBinsRepository.ServiceUrl = ServerFixture.ServiceUrl;
+            unreachable.Initialize();
+            Thread.Sleep(500);
+            Assert.Empty(unreachable.MapBinsCollection);
         }
 
         [Fact]
@@ -65,12 +79,14 @@ namespace YourWorldServer.Tests
         }
 
         [Fact]
-        public void Subscribe_to_a_map_the_service_lacks_gets_no_game_and_the_server_goes_on()
+        public void Subscribe_malformed_or_to_a_map_the_service_lacks_gets_no_game_and_the_server_goes_on()
         {
+            server.Connect().Send(MessageFlag.Subscribe, "<Player><Id>x</Id>");
             Client client = server.Connect();
             client.Send(MessageFlag.Subscribe, new Player() { Id = 1001, MapId = 99 });
 
             Assert.Throws<IOException>(() => client.Receive(1000));
+            client.Close(false);
             Assert.Single(server.Join(10, 1002));
         }
 
@@ -142,7 +158,7 @@ namespace YourWorldServer.Tests
         }
 
         [Fact]
-        public void Unsubscribe_tells_the_others_and_takes_the_player_out_of_the_game()
+        public void Unsubscribe_or_a_closed_connection_tells_the_others_and_takes_the_player_out_of_the_game()
         {
             Client[] players = server.Join(4, 401, 402);
 
@@ -150,6 +166,22 @@ namespace YourWorldServer.Tests
 
             Assert.Equal(Tuple.Create((byte)MessageFlag.Unsubscribe, "402"), players[0].Receive());
             Assert.Equal(new[] { 401 }, GameManager.Instance.GetGame(4).Players.Select(p => p.Id));
+
+            // a closed connection, then a reset one
+            players = server.Join(11, 1101, 1102, 1103);
+            players[1].Close(false);
+            Assert.Equal(Tuple.Create((byte)MessageFlag.Unsubscribe, "1102"), ReceiveButPings(players[0]));
+            players[2].Close(true);
+            Assert.Equal(Tuple.Create((byte)MessageFlag.Unsubscribe, "1103"), ReceiveButPings(players[0]));
+            Assert.Equal(new[] { 1101 }, GameManager.Instance.GetGame(11).Players.Select(p => p.Id));
+            Assert.Equal(new[] { 1101 }, GameManager.Instance.Players.Keys.Where(id => id > 1100));
+        }
+
+        private static Tuple<byte, string> ReceiveButPings(Client client)
+        {
+            Tuple<byte, string> message;
+            while ((message = client.Receive()).Item1 == (byte)MessageFlag.Ping) { }
+            return message;
         }
 
         [Fact]
@@ -179,6 +211,11 @@ namespace YourWorldServer.Tests
 
             Assert.Contains(702, GameManager.Instance.GetPlayer(701).Connections);
             Assert.Contains(701, GameManager.Instance.GetPlayer(702).Connections);
+
+            // a response naming a target who is not there still reaches its sender, and connects nobody
+            players[1].Send(MessageFlag.ChallengeResponse, new PlayerConnectionMessage() { SenderId = 701, TargetId = 799 });
+            Assert.Equal(799, players[0].Receive<PlayerConnectionMessage>(MessageFlag.ChallengeResponse).TargetId);
+            Assert.DoesNotContain(799, GameManager.Instance.GetPlayer(701).Connections);
             Assert.Throws<IOException>(() => players[2].Receive(500));
         }
 
@@ -191,6 +228,12 @@ namespace YourWorldServer.Tests
             players[1].Receive<PlayerConnectionMessage>(MessageFlag.ChallengeRequest);
             players[1].Send(MessageFlag.ChallengeResponse, challenge);
             players[0].Receive<PlayerConnectionMessage>(MessageFlag.ChallengeResponse);
+
+            // an event or a feedback naming an initiator who is not there reaches nobody
+            players[1].Send(MessageFlag.Event, new Event() { MapId = 8, PlayerId = 899 });
+            Thread.Sleep(200);
+            players[1].Send(MessageFlag.EventFeedBack, new EventFeedback() { GameEvent = new Event() { MapId = 8, PlayerId = 899 } });
+            Thread.Sleep(200);
 
             Event gameEvent = new Event() { MapId = 8, PlayerId = 801 };
             players[0].Send(MessageFlag.Event, gameEvent);

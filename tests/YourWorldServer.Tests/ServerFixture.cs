@@ -60,7 +60,7 @@ namespace YourWorldServer.Tests
 
         public void Dispose()
         {
-            clients.ForEach(client => client.Close());
+            clients.ForEach(client => client.Close(false));
             Program.Stop();
             dataService.Stop();
         }
@@ -124,8 +124,16 @@ namespace YourWorldServer.Tests
             }
         }
 
-        public void Close()
+        /// <summary>
+        /// closes the connection, or with reset, aborts it as a killed client does
+        /// </summary>
+        public void Close(bool reset)
         {
+            if (reset)
+            {
+                tcpClient.Client.LingerState = new LingerOption(true, 0);
+                tcpClient.Client.Close();
+            }
             tcpClient.Close();
         }
 
