@@ -82,7 +82,7 @@ namespace YourWorldServer
             return RegionObjects[id];
         }
 
-        public GameObject GetRubbinshForId(int id)
+        public GameObject GetRubbishForId(int id)
         {
             RegionObject r = GetRegionObject(id);
             if (r == null || r.MaterialTypeId == Consts.UnSpecifiedBinId)

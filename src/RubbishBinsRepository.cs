@@ -87,7 +87,7 @@ namespace YourWorldServer
                 bin.ContentItems.Clear();
         }
 
-        public void AddRubbsihToBin(BusinessObjects.Rubbish rubbish, int binId)
+        public void AddRubbishToBin(BusinessObjects.Rubbish rubbish, int binId)
         {
             Bin bin = MapBinsCollection.Where(x => x.MaterialId == binId).FirstOrDefault();
             Debug.Assert(bin != null, "Bin not found!");

@@ -39,7 +39,7 @@ namespace YourWorldServer
                 RegionObjectsRepository.ServiceUrl = WebServicesLocation;
                 RubbishBinsRepository.ServiceUrl = WebServicesLocation;
 
-                GameManager.Instance.GameInitializationCompleted = GameInicializationCompleted;
+                GameManager.Instance.GameInitializationCompleted = GameInitializationCompleted;
             }
             catch (Exception ex)
             {
@@ -298,7 +298,7 @@ namespace YourWorldServer
             }
         }
 
-        private void GameInicializationCompleted(Game game)
+        private void GameInitializationCompleted(Game game)
         {
             lock (mapPlayers)
             try
@@ -368,7 +368,7 @@ namespace YourWorldServer
                     int rubbishId = game.Grid[gameGridX][gameGridY];
                     if (rubbishId > 0)
                     {
-                        rubb = RegionObjectsRepository.Instance.GetRubbinshForId(rubbishId);
+                        rubb = RegionObjectsRepository.Instance.GetRubbishForId(rubbishId);
                     }
 
                     if (rubb != null)
@@ -408,10 +408,10 @@ namespace YourWorldServer
             try
             {
                 Console.WriteLine("Unsubscribing Player...");
-                string objetcString = Encoding.UTF8.GetString(payload.Buffer, 1, bytesRead - 1);
+                string objectString = Encoding.UTF8.GetString(payload.Buffer, 1, bytesRead - 1);
 
                 int id = 0;
-                bool parsed = int.TryParse(objetcString, out id);
+                bool parsed = int.TryParse(objectString, out id);
 
                 if (!parsed)
                 {
@@ -454,10 +454,10 @@ namespace YourWorldServer
         {
             try
             {
-                string objetcString = Encoding.UTF8.GetString(payload.Buffer, 1, bytesRead - 1);
+                string objectString = Encoding.UTF8.GetString(payload.Buffer, 1, bytesRead - 1);
 
                 XmlSerializer ser = new XmlSerializer(typeof(BinsUpdateMessage));
-                StringReader stringReader = new StringReader(objetcString);
+                StringReader stringReader = new StringReader(objectString);
                 BinsUpdateMessage binsMessage = ser.Deserialize(stringReader) as BinsUpdateMessage;
 
                 int mapId = 0;
@@ -481,12 +481,12 @@ namespace YourWorldServer
                             break;
                         }
 
-                        GameObject rubbish = RegionObjectsRepository.Instance.GetRubbinshForId(binsMessage.RubbishId);
+                        GameObject rubbish = RegionObjectsRepository.Instance.GetRubbishForId(binsMessage.RubbishId);
 
                         rubbish.GridX = binsMessage.RubbishGridX;
                         rubbish.GridY = binsMessage.RubbishGridY;
 
-                        RubbishBinsRepository.Instance.AddRubbsihToBin(rubbish as Rubbish, binsMessage.MaterialTypeId);
+                        RubbishBinsRepository.Instance.AddRubbishToBin(rubbish as Rubbish, binsMessage.MaterialTypeId);
 
                         game.Grid[rubbish.GridX][rubbish.GridY] = 0;
 
@@ -584,11 +584,11 @@ namespace YourWorldServer
                 }
                 catch (IOException ex)
                 {
-                    SocketException socketExption = ex.InnerException as SocketException;
+                    SocketException socketException = ex.InnerException as SocketException;
 
-                    if (socketExption != null)
+                    if (socketException != null)
                     {
-                        if (socketExption.SocketErrorCode == SocketError.ConnectionReset || socketExption.SocketErrorCode == SocketError.Shutdown)
+                        if (socketException.SocketErrorCode == SocketError.ConnectionReset || socketException.SocketErrorCode == SocketError.Shutdown)
                         {
                             playerForRemove.Add(ps);
                         }
