@@ -555,17 +555,17 @@ namespace YourWorldServer
             XmlSerializer ser = new XmlSerializer(typeof(List<RegionObjectHolder>));
             StringWriter stringWriter = new StringWriter();
             ser.Serialize(stringWriter, rubbishObjects);
-            string gameString = stringWriter.ToString();
-            byte[] gameBytes = Encoding.UTF8.GetBytes(gameString);
-            byte[] gameBytesWithFlag = new byte[gameBytes.Length + 1];
-            gameBytesWithFlag[0] = (byte)MessageFlag.RubbishUpdate;
-            gameBytes.CopyTo(gameBytesWithFlag, 1);
+            string objString = stringWriter.ToString();
+            byte[] objBytes = Encoding.UTF8.GetBytes(objString);
+            byte[] payloadWithFlag = new byte[objBytes.Length + 1];
+            payloadWithFlag[0] = (byte)MessageFlag.RubbishUpdate;
+            objBytes.CopyTo(payloadWithFlag, 1);
 
             //broadcast the message to all connected clients
             foreach (PlayerStream player in mapPlayers[playerMapId])
             {
                 Debug.Assert(player.Stream != null);
-                player.Stream.Write(gameBytesWithFlag, 0, gameBytesWithFlag.Length);
+                player.Stream.Write(payloadWithFlag, 0, payloadWithFlag.Length);
             }
         }
 
