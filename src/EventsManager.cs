@@ -42,7 +42,7 @@ namespace YourWorldServer
             Game map = GameManager.Instance.GetGame(gameEvent.MapId);
 
             Player initiator = map.Players.Where(x => x.Id == gameEvent.PlayerId).FirstOrDefault();
-            Debug.Assert(initiator != null, ("There is no player with Id - " + gameEvent.PlayerId));
+            Debug.Assert(initiator != null, "There is no player with Id - " + gameEvent.PlayerId);
             if (initiator == null)
                 return;
 
@@ -98,7 +98,7 @@ namespace YourWorldServer
             var bquHolder = serializer.Deserialize(reader) as BuildQuestUpdateHolder;
 
             Game map = GameManager.Instance.GetGame(bquHolder.MapId);
-            Debug.Assert(map != null, ("There is no map with Id - " + bquHolder.MapId));
+            Debug.Assert(map != null, "There is no map with Id - " + bquHolder.MapId);
 
             foreach (Player player in map.Players)
             {
@@ -120,7 +120,7 @@ namespace YourWorldServer
         {
             var serializer = new XmlSerializer(typeof(Event));
 
-            var objWriter = new System.IO.StringWriter();
+            var objWriter = new StringWriter();
             serializer.Serialize(objWriter, gameEvent);
             var xmlString = objWriter.ToString();                
 
@@ -139,7 +139,7 @@ namespace YourWorldServer
         {
             var serializer = new XmlSerializer(typeof(Event));
 
-            var objWriter = new System.IO.StringWriter();
+            var objWriter = new StringWriter();
             serializer.Serialize(objWriter, gameEvent);
             var xmlString = objWriter.ToString();
 

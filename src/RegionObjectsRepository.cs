@@ -87,8 +87,7 @@ namespace YourWorldServer
             RegionObject r = GetRegionObject(id);
             if (r == null || r.MaterialTypeId == Consts.UnSpecifiedBinId)
                 return null;
-            GameObject gm = new Rubbish() { Id = r.Id, Type = ObjectsType.Rubbish};
-            return gm;
+            return new Rubbish() { Id = r.Id, Type = ObjectsType.Rubbish};
         }
 
 
@@ -97,8 +96,7 @@ namespace YourWorldServer
         #region Private methods
         private void LoadRegionObjects()
         {
-            DataServiceQuery<RegionObject> robQuery = entities.RegionObjects;
-            DataServiceQuery<RegionObject> riquery = robQuery.Select(r => r) as DataServiceQuery<RegionObject>;
+            DataServiceQuery<RegionObject> riquery = entities.RegionObjects;
             riquery.BeginExecute(new AsyncCallback(LoadRegionObjectsCompleted), riquery);
         }
 
@@ -112,7 +110,7 @@ namespace YourWorldServer
                 foreach (RegionObject r in objects)
                 {
                     RegionObjects.Add(r.Id, r);
-                    if (r.Template == (RegionObjectTypes.Rubbish.ToString()))
+                    if (r.Template == RegionObjectTypes.Rubbish.ToString())
                         RubbishIds.Add(r.Id);
                 }
             }

@@ -87,7 +87,7 @@ namespace YourWorldServer
                 bin.ContentItems.Clear();
         }
 
-        public void AddRubbishToBin(BusinessObjects.Rubbish rubbish, int binId)
+        public void AddRubbishToBin(Rubbish rubbish, int binId)
         {
             Bin bin = MapBinsCollection.Where(x => x.MaterialId == binId).FirstOrDefault();
             Debug.Assert(bin != null, "Bin not found!");
@@ -104,18 +104,16 @@ namespace YourWorldServer
         private void LoadBinsCollection()
         {
             DataServiceQuery<Material> matQuery = entities.Materials;
-            DataServiceQuery<Material> riquery = matQuery.Select(r => r) as DataServiceQuery<Material>;
-            riquery.BeginExecute(new AsyncCallback(LoadMaterialTypesCompleted), riquery);
+            matQuery.BeginExecute(new AsyncCallback(LoadMaterialTypesCompleted), matQuery);
         }
 
         private void LoadMaterialTypesCompleted(IAsyncResult state)
         {
             try
             {
-                DataServiceQuery<Material> riquery = state.AsyncState as DataServiceQuery<Material>;
-                List<Material> materials = riquery.EndExecute(state).ToList();
+                DataServiceQuery<Material> matQuery = state.AsyncState as DataServiceQuery<Material>;
+                List<Material> materials = matQuery.EndExecute(state).ToList();
 
-                Bin bin;
                 foreach (Material material in materials)
                 {                
                     //exclude unspecified bins types
@@ -123,7 +121,7 @@ namespace YourWorldServer
                         continue;
 
                     // add the bin
-                    bin = new Bin() { Name = material.Type, MaterialId = material.Id };
+                    Bin bin = new Bin() { Name = material.Type, MaterialId = material.Id };
                     MapBinsCollection.Add(bin);
                 }
             }
